@@ -114,6 +114,9 @@ namespace DiscoveryUtilityUI.ViewModel
         {
             try
             {
+                // Every run starts with a fresh token, so a Cancel of an earlier run does not empty this one.
+                cancellationTokenSource = new CancellationTokenSource();
+                cancellationToken = cancellationTokenSource.Token;
                 sourceTeamProjectCollection = sorceTeamProjectCollection;
                 this.targetTeamProjectCollection = targetTeamProjectCollection;
                 this.isWorkItem = isWorkItem;
@@ -871,7 +874,7 @@ namespace DiscoveryUtilityUI.ViewModel
 
                         try
                         {
-                            List<FieldDefinitionDetail> fieldDefinitionDetails = SourceSoapClient.GetFieldsDetail(workItemTypeName, projectName);
+                            List<FieldDefinitionDetail> fieldDefinitionDetails = SourceApiClient.GetFieldsDetail(workItemTypeName, projectName);
                             int srNo = 0;
                             foreach (FieldDefinitionDetail fieldDefinationDetail in fieldDefinitionDetails)
                             {
@@ -1254,19 +1257,14 @@ namespace DiscoveryUtilityUI.ViewModel
                         gitRepoList = new List<GitRepoDetail>();
                         foreach (var repo in gitRepositories)
                         {
-                            // Repositories are added to the list only when commit information is
-                            // requested.
-                            if (includeCommitInformation)
+                            try
                             {
-                                try
-                                {
-                                    var repoStats = GetRepoDetails(gitClient, repo);
-                                    gitRepoList.Add(repoStats);
-                                }
-                                catch (Exception repoEx)
-                                {
-                                    errorMessages.Add($"\n Error getting details for repository {repo.Name} in project {projectName}\n Trace: {repoEx.StackTrace}\n Because of: {getErrorMessage(repoEx)}");
-                                }
+                                var repoStats = GetRepoDetails(gitClient, repo);
+                                gitRepoList.Add(repoStats);
+                            }
+                            catch (Exception repoEx)
+                            {
+                                errorMessages.Add($"\n Error getting details for repository {repo.Name} in project {projectName}\n Trace: {repoEx.StackTrace}\n Because of: {getErrorMessage(repoEx)}");
                             }
                         }
                     }
@@ -1760,7 +1758,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 }
                 else
                 {
-                    Logger.WriteToLog(ELogLevel.DEBUG, "\n Task Cancellation at GetDashboardAndWidgetEntities ");
+                    Logger.WriteToLog(ELogLevel.DEBUG, "\n Task Cancellation at GetQueryEntities ");
                 }
             }
             catch (Exception ex)

@@ -26,7 +26,7 @@ namespace DiscoveryUtilityUI.ViewModel
         int GetLabelCount(string projectPath, CancellationToken cancellationToken);
 
         /** Get repo size */
-        (long, long, long) GetRepoSizeData(string projectPath, CancellationToken cancellationToken);
+        (long totalRepoSize, long foldersCount, long filesCount) GetRepoSizeData(string projectPath, CancellationToken cancellationToken);
 
         /** Get work items */
         List<WorkItemDetail> GetWorkItems(string query);

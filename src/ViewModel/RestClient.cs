@@ -533,7 +533,7 @@ namespace DiscoveryUtilityUI.ViewModel
             }
         }
 
-        public (long totalRepoSize, long totalNumberOfFolders, long totalNumberOfFiles) GetRepoSizeData(string projectPath, System.Threading.CancellationToken cancellationToken)
+        public (long totalRepoSize, long foldersCount, long filesCount) GetRepoSizeData(string projectPath, System.Threading.CancellationToken cancellationToken)
         {
             if (!cancellationToken.IsCancellationRequested)
             {
@@ -561,8 +561,7 @@ namespace DiscoveryUtilityUI.ViewModel
             }
             else
             {
-                // The same log text as GetLabelCount is written here.
-                Logger.WriteToLog(ELogLevel.DEBUG, "\n Task Cancellation at GetLabelCount ");
+                Logger.WriteToLog(ELogLevel.DEBUG, "\n Task Cancellation at GetRepoSizeData ");
                 return (0, 0, 0);
             }
         }

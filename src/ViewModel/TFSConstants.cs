@@ -6,17 +6,13 @@ using Microsoft.TeamFoundation.SourceControl.WebApi;
 using Microsoft.TeamFoundation.TestManagement.Client;
 using Microsoft.TeamFoundation.VersionControl.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
-using Microsoft.TeamFoundation.WorkItemTracking.Common;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 using Microsoft.VisualStudio.Services.Common;
-using Microsoft.VisualStudio.Services.TestResults.WebApi;
 using Microsoft.VisualStudio.Services.WebApi;
-using Microsoft.VisualStudio.Services.WebApi.Patch.Json;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using static DiscoveryUtilityUI.ViewModel.DiscoveryUtility;
-using Teams = Microsoft.TeamFoundation.WorkItemTracking.Process.WebApi.Models;
 using Task = System.Threading.Tasks.Task;
 
 namespace DiscoveryUtilityUI.ViewModel

@@ -1,0 +1,39 @@
+using DiscoveryUtilityUI.OtherResources;
+using System;
+using Xunit;
+
+namespace DiscoveryUtilityTests
+{
+    public class RuleTests
+    {
+        [Fact]
+        public void WiqlWindowIsSplitWhenTheServerLimitIsExceeded()
+        {
+            // limited.json allows 2 results a query; 3 bugs lie in the window.
+            foreach ((bool isTFS, int? year) in new[] { (false, (int?)null), (true, (int?)2015) })
+            {
+                string distribution = Engine.Run(Engine.Build("limited", new[] { "Busy" }, versionControl: false, isSourceTFS: isTFS, sourceYear: year))["Distribution.csv"];
+                Assert.Contains("limited,Busy,Bug,Work Item,3,12,01-01-2023,Completed Successfully", distribution);
+            }
+        }
+
+        [Fact]
+        public void ConfiguredTransientErrorsAreRetriedAndMissingKeysReported()
+        {
+            int calls = 0;
+            Assert.Equal(7, Util.callFunctionWithRetryConnectionError(() => ++calls < 3 ? throw new Exception("The operation timed out") : 7));
+            Assert.Equal(3, calls);
+
+            calls = 0;
+            Assert.Throws<Exception>(() => Util.callFunctionWithRetryConnectionError<int>(() => { calls++; throw new Exception("The connection was closed"); }));
+            Assert.Equal(6, calls);
+
+            calls = 0;
+            Assert.Throws<InvalidOperationException>(() => Util.callFunctionWithRetryConnectionError<int>(() => { calls++; throw new InvalidOperationException("VS402337"); }));
+            Assert.Equal(1, calls);
+
+            Exception missing = Assert.Throws<Exception>(() => Util.getConfiguration("noSuchKey"));
+            Assert.Contains("noSuchKey", missing.Message);
+        }
+    }
+}
