@@ -1,5 +1,9 @@
 using DiscoveryUtilityUI.OtherResources;
+using DiscoveryUtilityUI.ViewModel;
 using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DiscoveryUtilityTests
@@ -34,6 +38,36 @@ namespace DiscoveryUtilityTests
 
             Exception missing = Assert.Throws<Exception>(() => Util.getConfiguration("noSuchKey"));
             Assert.Contains("noSuchKey", missing.Message);
+        }
+
+        [Fact]
+        public void SchedulerKeepsItsLimitAndNeverHangsOnWaitsFromItsOwnThreads()
+        {
+            var factory = new TaskFactory(new LimitedConcurrencyLevelTaskScheduler(2));
+            int running = 0, most = 0;
+            Task[] work = Enumerable.Range(0, 6).Select(_ => factory.StartNew(() =>
+            {
+                int now = Interlocked.Increment(ref running);
+                lock (factory) most = Math.Max(most, now);
+                Thread.Sleep(50);
+                Interlocked.Decrement(ref running);
+            })).ToArray();
+            Assert.True(Task.WaitAll(work, 10000));
+            Assert.Equal(2, most);
+
+            // As the engine does: its only thread waits on a task of its own, and on an async method's task.
+            var single = new TaskFactory(new LimitedConcurrencyLevelTaskScheduler(1));
+            Task outer = single.StartNew(() =>
+            {
+                single.StartNew(() => { }).Wait();
+                AwaitOn(single).Wait();
+            });
+            Assert.True(outer.Wait(10000));
+        }
+
+        private static async Task AwaitOn(TaskFactory factory)
+        {
+            await factory.StartNew(() => { });
         }
     }
 }

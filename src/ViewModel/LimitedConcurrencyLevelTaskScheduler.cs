@@ -21,13 +21,14 @@ namespace DiscoveryUtilityUI.ViewModel
         private readonly LinkedList<Task> tasks = new LinkedList<Task>();
         private readonly int maximumConcurrencyLevel;
         private readonly Timer starvationTimer;
+        private bool isStarvationTimerOn = false;
         private int runningThreads = 0;
         private long startedTasks = 0, startedTasksAtLastCheck = 0;
 
         public LimitedConcurrencyLevelTaskScheduler(int maximumConcurrencyLevel)
         {
             this.maximumConcurrencyLevel = maximumConcurrencyLevel;
-            starvationTimer = new Timer(_ => AddThreadIfStarved(), null, 500, 500);
+            starvationTimer = new Timer(_ => AddThreadIfStarved());
         }
 
         public override int MaximumConcurrencyLevel => maximumConcurrencyLevel;
@@ -37,6 +38,10 @@ namespace DiscoveryUtilityUI.ViewModel
             lock (tasks)
             {
                 tasks.AddLast(task);
+                if (!isStarvationTimerOn)
+                {
+                    isStarvationTimerOn = starvationTimer.Change(500, 500);
+                }
                 if (runningThreads < maximumConcurrencyLevel)
                 {
                     StartThread();
@@ -53,6 +58,11 @@ namespace DiscoveryUtilityUI.ViewModel
                     StartThread();
                 }
                 startedTasksAtLastCheck = startedTasks;
+                // The timer runs only while tasks are queued.
+                if (tasks.Count == 0)
+                {
+                    isStarvationTimerOn = !starvationTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                }
             }
         }
 
