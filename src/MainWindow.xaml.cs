@@ -601,10 +601,10 @@ namespace DiscoveryUtilityUI
 
         private void UIThreadRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // The order of checks matters. An error result wins over cancellation, so a run that
-            // is cancelled after errors were collected still shows the log link. The zip link is
-            // shown only when there is neither an error nor a cancellation.
-            if (isError)
+            // The order of checks matters. An error result, collected or thrown, wins over
+            // cancellation, so a run that is cancelled after errors still shows the log link. The
+            // zip link is shown only when there is neither an error nor a cancellation.
+            if (isError || e.Error != null)
             {
                 LBLAnalysisResult.Content = "Analysis Completed With Error";
                 DisplayResultWithLogLinks();
@@ -822,7 +822,7 @@ namespace DiscoveryUtilityUI
             {
                 string navigateUri = e.Uri.AbsoluteUri;
                 string folderPath = navigateUri.Substring(0, navigateUri.LastIndexOf('/'));
-                string fileName = navigateUri;
+                string fileName = e.Uri.LocalPath;
 
                 // Opens Explorer with the linked file or folder selected, rather than opening the
                 // file. Setting Handled stops WPF from also navigating to the Uri.

@@ -1,6 +1,8 @@
+using DiscoveryUtilityUI.Model;
 using DiscoveryUtilityUI.OtherResources;
 using DiscoveryUtilityUI.ViewModel;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -38,6 +40,20 @@ namespace DiscoveryUtilityTests
 
             Exception missing = Assert.Throws<Exception>(() => Util.getConfiguration("noSuchKey"));
             Assert.Contains("noSuchKey", missing.Message);
+        }
+
+        [Fact]
+        public void CloneKeepsFailuresAndGitRowsInListsOfItsOwn()
+        {
+            var source = new ProjectData("server", "Alpha");
+            source.updateWorkItemData(2, 6, 0, 0, new List<EntityDetail> { new EntityDetail("Bug", 2, 6) }, false);
+            source.updateGitRepoData(1, null, new List<GitRepoDetail> { new GitRepoDetail("web", Guid.Empty, 3, 2) });
+            ProjectData clone = ProjectData.Clone(source);
+            Assert.False(clone.IsWorkItemAnalysisSuccessfull);
+            Assert.Equal("web", Assert.Single(clone.GitRepoDetails).RepoName);
+
+            clone.updateChangeSetData(2, 1, new List<EntityDetail> { new EntityDetail("Changesets", 2, 0) });
+            Assert.Single(source.EntityDetails);
         }
 
         [Fact]

@@ -73,8 +73,8 @@ namespace DiscoveryUtilityUI.ViewModel
         public static string decryptionLogFile = "Decryption.log";
         bool isAboveUpdate3 = false;
 
-        private Dictionary<string, string> sourceUniqueNameToEmailMap = new Dictionary<string, string>();
-        private Dictionary<string, string> targetUniqueNameToEmailMap = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> sourceUniqueNameToEmailMap = new ConcurrentDictionary<string, string>();
+        private ConcurrentDictionary<string, string> targetUniqueNameToEmailMap = new ConcurrentDictionary<string, string>();
         private Dictionary<string, (bool isTfvcEnabled, bool isGitEnabled)> versionControlEnabledForProject
             = new Dictionary<string, (bool isTfvcEnabled, bool isGitEnabled)>();
 
@@ -161,8 +161,8 @@ namespace DiscoveryUtilityUI.ViewModel
                 if (!String.IsNullOrEmpty(FolderSpecificPath))
                 {
                     // The folder paths come as one comma-separated string. Spaces around the
-                    // commas are kept as part of each path.
-                    folderSpecificProjectPath = FolderSpecificPath.Split(',').ToList();
+                    // commas are trimmed from each path.
+                    folderSpecificProjectPath = FolderSpecificPath.Split(',').Select(path => path.Trim()).ToList();
                 }
             }
             catch (Exception ex)
@@ -1340,9 +1340,9 @@ namespace DiscoveryUtilityUI.ViewModel
             catch (Exception ex)
             {
                 errorMessages.Add("\n Error getting repository structure: " + getErrorMessage(ex));
-                // Any failure while walking the branches gives (0, 0), not a partial count. The
-                // error goes only to errorMessages.
-                return (0, 0);
+                // Any failure while walking the branches gives (-1, -1), not a partial count, so
+                // the repository's row reports errors.
+                return (-1, -1);
             }
 
             return (allFiles.Count, allFolders.Count);
@@ -1614,6 +1614,7 @@ namespace DiscoveryUtilityUI.ViewModel
                     projectData = new ProjectData(sourceTeamProjectCollection.ToString(), projectName);
                 }
                 projectData.IsGitAnalysisSuccessfull = false;
+                gitVersionControlDataForPrint[key] = projectData;
             }
         }
 

@@ -333,9 +333,8 @@ namespace DiscoveryUtilityUI.ViewModel
         }
 
         /// <summary>
-        /// Copies the counts and names. EntityDetails is shared by reference, so appending to the
-        /// clone also changes the source. GitRepoDetails and the success flags are not copied, so
-        /// the clone's flags are true.
+        /// Copies the counts, names, success flags and both detail lists. The lists are new
+        /// instances, so appending to the clone leaves the source unchanged.
         /// </summary>
         public static ProjectData Clone(ProjectData dataToClone)
         {
@@ -350,7 +349,11 @@ namespace DiscoveryUtilityUI.ViewModel
             clonedData.TotalChangeSets = dataToClone.TotalChangeSets;
             clonedData.TotalLabels = dataToClone.TotalLabels;
             clonedData.TotalGitRepos = dataToClone.TotalGitRepos;
-            clonedData.EntityDetails = dataToClone.EntityDetails;
+            clonedData.EntityDetails = dataToClone.EntityDetails == null ? null : new List<EntityDetail>(dataToClone.EntityDetails);
+            clonedData.GitRepoDetails = dataToClone.GitRepoDetails == null ? null : new List<GitRepoDetail>(dataToClone.GitRepoDetails);
+            clonedData.IsWorkItemAnalysisSuccessfull = dataToClone.IsWorkItemAnalysisSuccessfull;
+            clonedData.IstfvcAnalysisSuccessfull = dataToClone.IstfvcAnalysisSuccessfull;
+            clonedData.IsGitAnalysisSuccessfull = dataToClone.IsGitAnalysisSuccessfull;
             return clonedData;
         }
 

@@ -169,7 +169,8 @@ namespace DiscoveryUtilityUI.ViewModel
                     templateName = scrumTemplateName;
                 }
 
-                else
+                // An empty list means the types could not be read; no template is guessed then.
+                else if (workItemTypes.Count > 0)
                 {
                     templateName = agileTemplateName;
                 }
@@ -216,7 +217,7 @@ namespace DiscoveryUtilityUI.ViewModel
         /// <param name="uniqueNameToEmailMap"></param>
         /// <param name="errorWhileAnalysis"></param>
         /// <returns></returns>
-        public HashSet<string> GetUserList(string projectName, ref Dictionary<string, string> uniqueNameToEmailMap, List<string> errorWhileAnalysis)
+        public HashSet<string> GetUserList(string projectName, ref ConcurrentDictionary<string, string> uniqueNameToEmailMap, List<string> errorWhileAnalysis)
         {
             HashSet<string> users = new HashSet<string>();
             try
@@ -256,7 +257,7 @@ namespace DiscoveryUtilityUI.ViewModel
         /// being read again. Any failure is logged and rethrown, so the caller loses the whole user
         /// list for the project.
         /// </summary>
-        private void FetchGroupMembersRecursively(IIdentityManagementService identityService, TeamFoundationIdentity[] memberIds, ref HashSet<string> memberList, ref Dictionary<string, string> uniqueNameToEmailMap, HashSet<string> visitedGroups)
+        private void FetchGroupMembersRecursively(IIdentityManagementService identityService, TeamFoundationIdentity[] memberIds, ref HashSet<string> memberList, ref ConcurrentDictionary<string, string> uniqueNameToEmailMap, HashSet<string> visitedGroups)
         {
             try
             {
