@@ -26,14 +26,14 @@ namespace DiscoveryUtilityUI
     {
         #region private members
 
-        private TfsTeamProjectCollection sorceTeamProjectCollection;
+        private TfsTeamProjectCollection sourceTeamProjectCollection;
         private TfsTeamProjectCollection targetTeamProjectCollection;
         private TeamProjectPicker sourceTeamProjectPicker;
         private TeamProjectPicker targetTeamProjectPicker;
         private ProjectInfo[] sourceProjectInfo;
         private ProjectInfo[] destinationProjectInfo;
         private string versionControlFolderSpecificPath;
-        private BackgroundWorker UIThread;
+        private BackgroundWorker analysisWorker;
         private bool isAnalyzeForDataSize;
         private bool isAnalyzeForConfigurationData;
         public static bool isExceptionThrown;
@@ -86,7 +86,7 @@ namespace DiscoveryUtilityUI
             try
             {
                 bool isCollectionSelected = SetCollectionAndProjectInfo(
-                    ref sorceTeamProjectCollection,
+                    ref sourceTeamProjectCollection,
                     ref sourceTeamProjectPicker,
                     LBLSourceCollectionName,
                     ref sourceProjectInfo,
@@ -389,11 +389,11 @@ namespace DiscoveryUtilityUI
                 versionControlFolderSpecificPath = textboxVersionControlFolderSpecificPath.Text;
 
 
-                UIThread = new BackgroundWorker();
-                UIThread.DoWork += UIThreadDoWork;
-                UIThread.RunWorkerCompleted += UIThreadRunWorkerCompleted;
-                UIThread.WorkerSupportsCancellation = true;
-                UIThread.RunWorkerAsync();
+                analysisWorker = new BackgroundWorker();
+                analysisWorker.DoWork += AnalysisWorkerDoWork;
+                analysisWorker.RunWorkerCompleted += AnalysisWorkerRunWorkerCompleted;
+                analysisWorker.WorkerSupportsCancellation = true;
+                analysisWorker.RunWorkerAsync();
             }
             catch (Exception ex)
             {
@@ -470,7 +470,7 @@ namespace DiscoveryUtilityUI
 
         }
 
-        private void UIThreadDoWork(object sender, DoWorkEventArgs e)
+        private void AnalysisWorkerDoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
@@ -576,7 +576,7 @@ namespace DiscoveryUtilityUI
             try
             {
 
-                utility = new DiscoveryUtility(sorceTeamProjectCollection, sourceProjectInfo,
+                utility = new DiscoveryUtility(sourceTeamProjectCollection, sourceProjectInfo,
                                             targetTeamProjectCollection, destinationProjectInfo, isAnalyzeForDataSize,
                                             isAnalyzeForConfigurationData, isWorkItem, isVersionControl,
                                             includeGitCommitInfo,
@@ -599,7 +599,7 @@ namespace DiscoveryUtilityUI
             }
         }
 
-        private void UIThreadRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void AnalysisWorkerRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The order of checks matters. An error result, collected or thrown, wins over
             // cancellation, so a run that is cancelled after errors still shows the log link. The
@@ -932,7 +932,7 @@ namespace DiscoveryUtilityUI
         }
 
         /// <summary>
-        /// UIThread is created only by Start. Cancel is visible only between PreProcess and
+        /// analysisWorker is created only by Start. Cancel is visible only between PreProcess and
         /// PostProcessAfterResult, so the worker exists whenever this is called from the button.
         /// </summary>
         public void StopThreads()
@@ -941,7 +941,7 @@ namespace DiscoveryUtilityUI
             // CancelAsync only sets the worker's cancellation flag, which DoWork never checks.
             // Stopping the work relies on the shared DiscoveryUtility cancellation token, and
             // isAborted makes the completion handler report "Cancelled".
-            UIThread.CancelAsync();
+            analysisWorker.CancelAsync();
             isAborted = true;
             DiscoveryUtility.cancellationTokenSource.Cancel();
             Logger.WriteToLog(ELogLevel.DEBUG, DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss") + "::: Abort threads work started completed");

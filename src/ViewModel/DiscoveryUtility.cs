@@ -65,7 +65,7 @@ namespace DiscoveryUtilityUI.ViewModel
         const string COMPLETED_WITH_ERRORS = "Completed With Errors";
         List<string> commonProjects = new List<string>();
 
-        private static string formatString = "**************************";
+        private static string sectionSeparator = "**************************";
         private static readonly object fileWriteLock = new object();
 
         public static string mainDirectory = "";
@@ -103,7 +103,7 @@ namespace DiscoveryUtilityUI.ViewModel
         public static CancellationToken cancellationToken = cancellationTokenSource.Token;
 
         DateTime selectedStartDate;
-        public DiscoveryUtility(TfsTeamProjectCollection sorceTeamProjectCollection, ProjectInfo[] sourceProjectInfo,
+        public DiscoveryUtility(TfsTeamProjectCollection sourceTeamProjectCollection, ProjectInfo[] sourceProjectInfo,
             TfsTeamProjectCollection targetTeamProjectCollection, ProjectInfo[] destinationProjectInfo,
             bool isAnalyzeForDataSize, bool isAnalyzeForConfigurationData, bool isWorkItem, bool isVersionControl, bool includeGitCommitInfo,
             bool isSourceTFS, bool isTargetTFS,
@@ -117,7 +117,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 // Every run starts with a fresh token, so a Cancel of an earlier run does not empty this one.
                 cancellationTokenSource = new CancellationTokenSource();
                 cancellationToken = cancellationTokenSource.Token;
-                sourceTeamProjectCollection = sorceTeamProjectCollection;
+                this.sourceTeamProjectCollection = sourceTeamProjectCollection;
                 this.targetTeamProjectCollection = targetTeamProjectCollection;
                 this.isWorkItem = isWorkItem;
                 this.isAnalyzeForDataSize = isAnalyzeForDataSize;
@@ -293,7 +293,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 // The static log path is repointed into this run's folder, so the application log
                 // ends up inside the zip.
                 internalLogFile = mainDirectory + "/Application.log";
-                var basicInfoString = formatString + " DiscoveryUtility Basic details " + formatString + "\n Source Project Collection:" + sourceCollectionUri +
+                var basicInfoString = sectionSeparator + " DiscoveryUtility Basic details " + sectionSeparator + "\n Source Project Collection:" + sourceCollectionUri +
                                       "\n Source Project Count:" + sourcePrjArray.Count.ToString() + "\n Source Project Info:" + string.Join(", ", sourcePrjArray.ToArray()) +
                                       "\n Analyzing For DataSize?:" + isAnalyzeForDataSize + "\n Analyzing For Configuration Data?:" + isAnalyzeForConfigurationData +
                                       "\n Workitem Option Selected?:" + isWorkItem + "\n Version Control Opstion Selected?:" + isVersionControl +
@@ -432,7 +432,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 foreach (KeyValuePair<string, ProjectData> entry in tfvcVersionControlDataForPrint)
                 {
                     ProjectData data = entry.Value;
-                    string content = string.Format("{0},{1},{2},{3},{4},{5},{6},{7}", data.CollectionName, data.ProjectName, data.RepoSize, data.TotalFolders, data.TotalFiles, data.TotalChangeSets, data.TotalLabels, getAnalysisStatusMessage(data.IstfvcAnalysisSuccessfull));
+                    string content = string.Format("{0},{1},{2},{3},{4},{5},{6},{7}", data.CollectionName, data.ProjectName, data.RepoSize, data.TotalFolders, data.TotalFiles, data.TotalChangeSets, data.TotalLabels, getAnalysisStatusMessage(data.IsTfvcAnalysisSuccessfull));
 
                     WriteToFile(tfvcVersionControlOverviewFile, content);
                 }
@@ -716,7 +716,7 @@ namespace DiscoveryUtilityUI.ViewModel
             // counts written above may therefore be partial whenever this block appears.
             if (logs.Count > 0)
             {
-                WriteToFile(fileName, PROJECT_EXCEPTION_MESSAGE + "\nExceptions occured while analysis, user count might be incorrect, below are the exceptions: \n" + String.Join("\n\n" + formatString + "\n", logs));
+                WriteToFile(fileName, PROJECT_EXCEPTION_MESSAGE + "\nExceptions occured while analysis, user count might be incorrect, below are the exceptions: \n" + String.Join("\n\n" + sectionSeparator + "\n", logs));
             }
         }
 
@@ -876,19 +876,19 @@ namespace DiscoveryUtilityUI.ViewModel
                         {
                             List<FieldDefinitionDetail> fieldDefinitionDetails = SourceApiClient.GetFieldsDetail(workItemTypeName, projectName);
                             int srNo = 0;
-                            foreach (FieldDefinitionDetail fieldDefinationDetail in fieldDefinitionDetails)
+                            foreach (FieldDefinitionDetail fieldDefinitionDetail in fieldDefinitionDetails)
                             {
                                 string lookupValues = "";
                                 // Lookup values are listed only for LookUp fields with a value
                                 // list. Every other field gets an empty quoted cell.
-                                if (fieldDefinationDetail.FieldType == "LookUp" && fieldDefinationDetail.ValueList != null)
+                                if (fieldDefinitionDetail.FieldType == "LookUp" && fieldDefinitionDetail.ValueList != null)
                                 {
-                                    lookupValues = String.Join(", ", fieldDefinationDetail.ValueList);
+                                    lookupValues = String.Join(", ", fieldDefinitionDetail.ValueList);
                                 }
                                 // Lookup values are joined with ", " and wrapped in quotes, so the
                                 // embedded commas stay in one CSV cell. Field names are not
                                 // quoted.
-                                content = string.Format("{0},{1},{2},{3}", ++srNo, fieldDefinationDetail.FieldName, fieldDefinationDetail.FieldType, "\"" + lookupValues + "\"");
+                                content = string.Format("{0},{1},{2},{3}", ++srNo, fieldDefinitionDetail.FieldName, fieldDefinitionDetail.FieldType, "\"" + lookupValues + "\"");
                                 WriteToFile(filename, content);
                             }
                         }
@@ -914,7 +914,7 @@ namespace DiscoveryUtilityUI.ViewModel
 
             if (logs.Count > 0)
             {
-                WriteToFile(fileName, logs.Count + " exceptions occurred while analysis of fields for project " + projectName + "\n" + String.Join("\n\n" + formatString + "\n", logs));
+                WriteToFile(fileName, logs.Count + " exceptions occurred while analysis of fields for project " + projectName + "\n" + String.Join("\n\n" + sectionSeparator + "\n", logs));
             }
         }
 
@@ -972,7 +972,7 @@ namespace DiscoveryUtilityUI.ViewModel
         {
             try
             {
-                WriteToFile(Filename, "\n \n " + formatString + "Work Items Details" + formatString + "\n");
+                WriteToFile(Filename, "\n \n " + sectionSeparator + "Work Items Details" + sectionSeparator + "\n");
                 WriteToFile(Filename, "\n  Total WorkItem type Count:" + entityDetails.Count + "\n");
 
                 int totalWorkItems = 0;
@@ -1019,7 +1019,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 WriteToFile(Filename, "\n ### Test Entities Details ###" + "\n Total TestEntities Count::" + totalTestEntities + "\n Total Test Entities Revision Count::" + totalTestEntitiesRevision);
                 if (logs.Count > 0)
                 {
-                    WriteToFile(Filename, PROJECT_EXCEPTION_MESSAGE + "\n Exceptions occured while analysis, this might have affected the count calculated, check the exceptions below:\n" + String.Join("\n\n" + formatString + "\n", logs));
+                    WriteToFile(Filename, PROJECT_EXCEPTION_MESSAGE + "\n Exceptions occured while analysis, this might have affected the count calculated, check the exceptions below:\n" + String.Join("\n\n" + sectionSeparator + "\n", logs));
                 }
 
             }
@@ -1224,7 +1224,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 (bool isTfvcEnabled, bool isGitEnabled) = versionControlEnabledForProject[projectName];
                 if (isGitEnabled)
                 {
-                    WriteToFile(fileName, "\n" + formatString + " Git Data " + formatString);
+                    WriteToFile(fileName, "\n" + sectionSeparator + " Git Data " + sectionSeparator);
                     if (_sourceApiClient is RestClient)
                     {
                         GetGitRepoEntities(projectName, fileName);
@@ -1273,7 +1273,7 @@ namespace DiscoveryUtilityUI.ViewModel
                         errorMessages.Add($"\n Exception at getting git repo details for project:{projectName}\n Because of:{getErrorMessage(ex)}");
                         throw;
                     }
-                    writeToFile(projectName, fileName, key, gitRepoList);
+                    WriteGitRepoData(projectName, fileName, key, gitRepoList);
                 }
                 else
                 {
@@ -1408,7 +1408,7 @@ namespace DiscoveryUtilityUI.ViewModel
                     (bool isTfvcEnabled, bool isGitEnabled) = versionControlEnabledForProject[projectName];
                     if(isTfvcEnabled)
                     {
-                        WriteToFile(fileName, "\n" + formatString + " Tfvc Data " + formatString);
+                        WriteToFile(fileName, "\n" + sectionSeparator + " Tfvc Data " + sectionSeparator);
                         AnalyzeTFVCData(fileName, projectPath).Wait();
                     }
                 });
@@ -1432,7 +1432,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 WriteToFile(filename, versionControlStringBuilder.ToString());
                 if (versionControlErrors.Count > 0)
                 {
-                    WriteToFile(filename, PROJECT_EXCEPTION_MESSAGE + "\n Exceptions occurred while analyzing TFVC data\n" + String.Join("\n\n" + formatString + "\n", versionControlErrors));
+                    WriteToFile(filename, PROJECT_EXCEPTION_MESSAGE + "\n Exceptions occurred while analyzing TFVC data\n" + String.Join("\n\n" + sectionSeparator + "\n", versionControlErrors));
                 }
             }, TaskCreationOptions.AttachedToParent);
         }
@@ -1543,7 +1543,7 @@ namespace DiscoveryUtilityUI.ViewModel
             {
                 data = new ProjectData(sourceTeamProjectCollection.ToString(), projectPath);
             }
-            data.IstfvcAnalysisSuccessfull = false;
+            data.IsTfvcAnalysisSuccessfull = false;
             tfvcVersionControlDataForPrint[key] = data;
         }
 
@@ -1602,7 +1602,7 @@ namespace DiscoveryUtilityUI.ViewModel
             try
             {
                 List<GitRepoDetail> gitRepoList = ((RestClient)SourceApiClient).GetGitRepositories(projectName, includeCommitInformation);
-                writeToFile(projectName, filename, key, gitRepoList);
+                WriteGitRepoData(projectName, filename, key, gitRepoList);
             }
             catch (Exception ex)
             {
@@ -1618,7 +1618,7 @@ namespace DiscoveryUtilityUI.ViewModel
             }
         }
 
-        private void writeToFile(string projectName, string filename, string key, List<GitRepoDetail> gitRepoList)
+        private void WriteGitRepoData(string projectName, string filename, string key, List<GitRepoDetail> gitRepoList)
         {
             if (!cancellationToken.IsCancellationRequested)
             {

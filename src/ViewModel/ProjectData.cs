@@ -26,7 +26,7 @@ namespace DiscoveryUtilityUI.ViewModel
         /// <summary>
         /// The success flags start true, so a part that never reports stays marked as successful.
         /// </summary>
-        private bool isWorkItemAnalysisSuccessfull = true, istfvcAnalysisSuccessfull = true, isGitAnalysisSuccessfull = true;
+        private bool isWorkItemAnalysisSuccessfull = true, isTfvcAnalysisSuccessfull = true, isGitAnalysisSuccessfull = true;
 
         public ProjectData(string collectionName, string projectName)
         {
@@ -281,16 +281,16 @@ namespace DiscoveryUtilityUI.ViewModel
             }
         }
 
-        public bool IstfvcAnalysisSuccessfull
+        public bool IsTfvcAnalysisSuccessfull
         {
             get
             {
-                return istfvcAnalysisSuccessfull;
+                return isTfvcAnalysisSuccessfull;
             }
 
             set
             {
-                istfvcAnalysisSuccessfull = value;
+                isTfvcAnalysisSuccessfull = value;
             }
         }
 
@@ -352,7 +352,7 @@ namespace DiscoveryUtilityUI.ViewModel
             clonedData.EntityDetails = dataToClone.EntityDetails == null ? null : new List<EntityDetail>(dataToClone.EntityDetails);
             clonedData.GitRepoDetails = dataToClone.GitRepoDetails == null ? null : new List<GitRepoDetail>(dataToClone.GitRepoDetails);
             clonedData.IsWorkItemAnalysisSuccessfull = dataToClone.IsWorkItemAnalysisSuccessfull;
-            clonedData.IstfvcAnalysisSuccessfull = dataToClone.IstfvcAnalysisSuccessfull;
+            clonedData.IsTfvcAnalysisSuccessfull = dataToClone.IsTfvcAnalysisSuccessfull;
             clonedData.IsGitAnalysisSuccessfull = dataToClone.IsGitAnalysisSuccessfull;
             return clonedData;
         }

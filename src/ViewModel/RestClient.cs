@@ -119,9 +119,9 @@ namespace DiscoveryUtilityUI.ViewModel
                 }
                 foreach (var gitRepo in gitRepos)
                 {
-                    (long totalFiles, long totalFolders) = GetGitRepoSizeData(projectName, gitRepo.Name, gitRepo.Id, "/");
+                    (long totalFiles, long totalFolders) = GetGitRepoItemCounts(projectName, gitRepo.Name, gitRepo.Id, "/");
                     GitRepoDetail gitRepoDetail = new GitRepoDetail(gitRepo.Name, gitRepo.Id, totalFiles, totalFolders, 0L);
-                    // Both values are -1 only when GetGitRepoSizeData could not reach the
+                    // Both values are -1 only when GetGitRepoItemCounts could not reach the
                     // repository.
                     bool isRepoAccessible = totalFiles != -1 && totalFolders != -1;
                     if (includeCommitInformation && isRepoAccessible)
@@ -144,7 +144,7 @@ namespace DiscoveryUtilityUI.ViewModel
             return commitRefList.LongCount();
         }
 
-        private (long, long) GetGitRepoSizeData(string projectName, string repoName, Guid gitRepoId, string scopePath)
+        private (long, long) GetGitRepoItemCounts(string projectName, string repoName, Guid gitRepoId, string scopePath)
         {
             try
             {
@@ -301,18 +301,18 @@ namespace DiscoveryUtilityUI.ViewModel
         {
             if (item == null) return 0;
 
-            bool flag1 = item.IsFolder ?? false;
-            bool flag2 = item.HasChildren ?? false;
+            bool isFolder = item.IsFolder ?? false;
+            bool hasChildren = item.HasChildren ?? false;
             // An empty folder contributes no queries.
-            if (flag1 && !flag2)
+            if (isFolder && !hasChildren)
                 return 0;
             // A non-folder item with WIQL text counts as exactly one query.
-            if (!flag1 && item.Wiql != null)
+            if (!isFolder && item.Wiql != null)
                 return 1;
 
             int numberOfQueries = 0;
 
-            if (flag1 && flag2)
+            if (isFolder && hasChildren)
             {
                 // The initial fetch expands only two levels, so deeper folders arrive without
                 // children and are fetched again by id before recursing.
