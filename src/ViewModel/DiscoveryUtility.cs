@@ -1518,8 +1518,8 @@ namespace DiscoveryUtilityUI.ViewModel
                         data = new ProjectData(sourceTeamProjectCollection.ToString(), projectPath);
                     }
                     List<EntityDetail> entityDetails = new List<EntityDetail>();
-                    entityDetails.Add(new EntityDetail("ChangeSet", numberOfChangeSets, 0));
-                    entityDetails.Add(new EntityDetail("Labels", numberOflabels, 0));
+                    entityDetails.Add(new EntityDetail(TFSConstants.CHANGE_SET, numberOfChangeSets, 0));
+                    entityDetails.Add(new EntityDetail(TFSConstants.LABELS, numberOflabels, 0));
                     data.updateChangeSetData(numberOfChangeSets, numberOflabels, entityDetails);
                     tfvcVersionControlDataForPrint[key] = data;
                 }

@@ -455,7 +455,7 @@ namespace DiscoveryUtilityUI.ViewModel
             foreach (var field in fieldInstances)
             {
                 // History is skipped and never appears in the result.
-                if (field.Name.Equals("History"))
+                if (field.Name.Equals(TFSConstants.WI_COMMENT))
                 {
                     continue;
                 }

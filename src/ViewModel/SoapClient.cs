@@ -347,7 +347,7 @@ namespace DiscoveryUtilityUI.ViewModel
             foreach (FieldDefinition field in workItemType.FieldDefinitions)
             {
                 // History is skipped and is never listed as a field of the type.
-                if (field.Name.Equals("History"))
+                if (field.Name.Equals(TFSConstants.WI_COMMENT))
                 {
                     continue;
                 }
