@@ -347,7 +347,7 @@ namespace DiscoveryUtilityUI
 
             // The view-model years are copied into plain fields on the UI thread here. The
             // background analysis then reads fixed values and never touches the bound view model.
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 var viewModel = this.DataContext as UIValidation;
                 if (viewModel != null)
@@ -355,7 +355,7 @@ namespace DiscoveryUtilityUI
                     sourceTfsVersionYear = viewModel.SourceYearInput;
                     targetTfsVersionYear = viewModel.TargetYearInput;
                 }
-            }));
+            });
 
             // This must run before PreProcess. If the user declines the missing-projects dialog,
             // Start returns with all controls still enabled. It also fills destinationProjectInfo,

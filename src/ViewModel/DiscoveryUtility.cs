@@ -177,11 +177,9 @@ namespace DiscoveryUtilityUI.ViewModel
         {
             try
             {
-                var _credentials = collection.ClientCredentials;
-                var _collectionUri = collection.Uri;
                 if (IsRestClientPossible(isADO, tfsVersion))
                 {
-                    return new RestClient(_collectionUri, _credentials, ref errorMessages);
+                    return new RestClient(collection.Uri, collection.ClientCredentials, ref errorMessages);
                 }
                 else
                 {
@@ -722,8 +720,6 @@ namespace DiscoveryUtilityUI.ViewModel
 
         public (List<string> matchedUsers, List<string> userNotExistInTarget, List<string> userNotExistInSource) FindUserMatches(HashSet<string> sourceUniqueNames, HashSet<string> targetUniqueNames)
         {
-            bool isSourceADO = this.isSourceADO;
-            bool isTargetADO = this.isTargetADO;
             List<string> userNotExistInTarget = new List<string>();
             List<string> userNotExistInSource = new List<string>();
             List<string> matchedUsers = new List<string>();
@@ -1246,7 +1242,6 @@ namespace DiscoveryUtilityUI.ViewModel
             string key = getDataToPrintKey(projectName, sourceTeamProjectCollection.ToString());
             try
             {
-                StringBuilder versionControlStringBuilder = new StringBuilder();
                 if (!cancellationToken.IsCancellationRequested)
                 {
                     List<GitRepoDetail> gitRepoList = null;
@@ -1301,9 +1296,7 @@ namespace DiscoveryUtilityUI.ViewModel
             GitRepoDetail repoDetail = new GitRepoDetail(repo.Name, repo.Id, 0, 0, 0);
             var refs = gitClient.GetRefsAsync(repo.Id, filter: "heads/").Result;
             repoDetail.Commits = GetCommitCountForRepository(gitClient, refs, repo.Id);
-            (long Files, long Folders) = GetRepoStructureCounts(gitClient, refs, repo.Id); 
-            repoDetail.Files = Files;
-            repoDetail.Folders = Folders; 
+            (repoDetail.Files, repoDetail.Folders) = GetRepoStructureCounts(gitClient, refs, repo.Id);
             return repoDetail;
         }
 
@@ -1456,12 +1449,10 @@ namespace DiscoveryUtilityUI.ViewModel
                 if (!cancellationToken.IsCancellationRequested)
                 {
                     versionControlStringBuilder.AppendLine("\nProject Folder: \"" + projectPath + "\" ");
-                    long repoSize = 0, numberOfFolders = 0, numberOfFiles = 0;
-                    string repoSizeFormatted;
-                    (repoSize, numberOfFolders, numberOfFiles) = SourceApiClient.GetRepoSizeData(projectPath, cancellationToken);
+                    (long repoSize, long numberOfFolders, long numberOfFiles) = SourceApiClient.GetRepoSizeData(projectPath, cancellationToken);
                     // The stored value is the formatted size, such as "1.5 KB". The exact byte
                     // count appears only in the text report.
-                    repoSizeFormatted = RepoSizeFormatBytes(repoSize);
+                    string repoSizeFormatted = RepoSizeFormatBytes(repoSize);
                     if (!tfvcVersionControlDataForPrint.TryGetValue(key, out ProjectData data))
                     {
                         data = new ProjectData(sourceTeamProjectCollection.ToString(), projectPath);
@@ -1776,9 +1767,7 @@ namespace DiscoveryUtilityUI.ViewModel
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    int totalCount = 0;
-                    int totalRevisionCount = 0;
-                    (totalCount, totalRevisionCount) =
+                    (int totalCount, int totalRevisionCount) =
                          SourceApiClient.GetTestResultsAndRevisionsCount(projectName, cancellationToken, startTime);
                     entityDetails.TryAdd(TEST_RESULT, new EntityDetail(TEST_RESULT, totalCount, totalRevisionCount, startTime));
                 }
@@ -1801,9 +1790,7 @@ namespace DiscoveryUtilityUI.ViewModel
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    int totalCount = 0;
-                    int totalRevisionCount = 0;
-                    (totalCount, totalRevisionCount) =
+                    (int totalCount, int totalRevisionCount) =
                         SourceApiClient.GetTestRunsAndRevisionsCount(projectName, cancellationToken);
                     entityDetails.TryAdd(TEST_RUN, new EntityDetail(TEST_RUN, totalCount, totalRevisionCount));
                 }
@@ -1830,10 +1817,7 @@ namespace DiscoveryUtilityUI.ViewModel
                     // isAboveUpdate3.
                     if (!isAboveUpdate3)
                     {
-                        int totalCount = 0;
-                        int totalRevisionCount = 0;
-
-                        (totalCount, totalRevisionCount) =
+                        (int totalCount, int totalRevisionCount) =
                             ((SoapClient)SourceApiClient).GetTestSuitesAndRevisionsCount(projectName, cancellationToken);
                         entityDetails.TryAdd(TEST_SUITE, new EntityDetail(TEST_SUITE, totalCount, totalRevisionCount));
                     }

@@ -30,7 +30,7 @@ namespace DiscoveryUtilityUI.ViewModel
         private WorkItemTrackingHttpClientCompatBase WitCompatBaseClient { get; }
         private ProjectHttpClient ProjectClient { get; }
         private TeamHttpClient TeamClient { get; }
-        private Microsoft.TeamFoundation.SourceControl.WebApi.TfvcHttpClient TfvcClient { get; }
+        private TfvcHttpClient TfvcClient { get; }
         private GitHttpClient GitClient { get; }
         private BuildHttpClient BuildClient { get; }
         private DashboardHttpClient DashboardClient { get; }
@@ -247,7 +247,7 @@ namespace DiscoveryUtilityUI.ViewModel
             if (project != null)
             {
                 List<WebApiTeam> teams = GetPaginatedData((top, skip) => TeamClient.GetTeamsAsync(project.Id.ToString(), top: top, skip: skip).Result);
-                int totalDashboards = 0, totalWidgets = 0; ;
+                int totalDashboards = 0, totalWidgets = 0;
 
                 foreach (var item in teams)
                 {
@@ -349,7 +349,7 @@ namespace DiscoveryUtilityUI.ViewModel
         public List<string> GetWorkItemTypeNames(String projectName)
         {
             var witTypes = WitClient.GetWorkItemTypesAsync(projectName).Result;
-            return witTypes.Cast<WorkItemType>().Select(wiType => wiType.Name).ToList();
+            return witTypes.Select(wiType => wiType.Name).ToList();
         }
 
         public (bool, bool) CheckVersionControlEnabled(String projectName)
@@ -442,7 +442,7 @@ namespace DiscoveryUtilityUI.ViewModel
             {
                 // TryAdd keeps the first type seen for a reference name, so duplicates do not
                 // throw.
-                fieldNameToFieldType.TryAdd(fieldDetail.ReferenceName, (fieldDetail.Type).ToString());
+                fieldNameToFieldType.TryAdd(fieldDetail.ReferenceName, fieldDetail.Type.ToString());
             }
             return fieldNameToFieldType;
         }

@@ -370,7 +370,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 {
                     fieldType = "LookUp";
                 }
-                FieldDefinitionDetail fieldDetail = (new FieldDefinitionDetail(field.Name, fieldType, field.ReferenceName));
+                FieldDefinitionDetail fieldDetail = new FieldDefinitionDetail(field.Name, fieldType, field.ReferenceName);
                 if (fieldType == "LookUp" && valueList != null)
                 {
                     fieldDetail.ValueList = valueList.ToList();
@@ -389,7 +389,6 @@ namespace DiscoveryUtilityUI.ViewModel
         {
             try
             {
-                Dictionary<ChangeType, long> changeTypeDict = new Dictionary<ChangeType, long>();
                 int changesetCount = 0;
                 var changesets = versionControlServer.QueryHistory(projectPath,
                                                      VersionSpec.Latest,
@@ -470,8 +469,7 @@ namespace DiscoveryUtilityUI.ViewModel
             try
             {
                 ITestManagementService tmService = TeamProjectCollection.GetService<ITestManagementService>();
-                var testManagementTeamProject = tmService.GetTeamProject(projectName);
-                return testManagementTeamProject;
+                return tmService.GetTeamProject(projectName);
             }
             catch (Exception exception)
             {
@@ -515,8 +513,7 @@ namespace DiscoveryUtilityUI.ViewModel
                 // Only runs tied to a test plan are counted. Runs with no plan have TestPlanId 0
                 // and are left out.
                 var testRuns = testManagementTeamProject.TestRuns.Query("Select TestRunId from TestRun where TestPlanId > 0");
-                var tempTestRuns = testRuns.ToList();
-                foreach (ITestRun testRun in tempTestRuns)
+                foreach (ITestRun testRun in testRuns)
                 {
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -541,9 +538,7 @@ namespace DiscoveryUtilityUI.ViewModel
             {
 
                 ITestManagementTeamProject testManagementTeamProject = GetTestManagementService(projectName);
-                ITestSuiteCollection testSuites;
-
-                testSuites = testManagementTeamProject.TestSuites.Query("Select Id from TestSuite");
+                ITestSuiteCollection testSuites = testManagementTeamProject.TestSuites.Query("Select Id from TestSuite");
                 foreach (ITestSuiteBase testSuite in testSuites)
                 {
                     if (cancellationToken.IsCancellationRequested)

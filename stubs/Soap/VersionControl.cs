@@ -134,18 +134,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         File
     }
 
-    [Flags]
-    public enum ChangeType
-    {
-        None = 0,
-        Add = 1,
-        Edit = 2,
-        Rename = 4,
-        Delete = 8,
-        Branch = 16,
-        Merge = 32
-    }
-
     public class Changeset
     {
         internal Changeset(int changesetId, Change[] changes)
