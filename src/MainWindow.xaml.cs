@@ -339,10 +339,8 @@ namespace DiscoveryUtilityUI
             // returning early leaves the window unchanged apart from the cleared, flagged textbox.
             if (IsTFSVersionTextBoxNotValid())
             {
-                {
-                    if (MessageBox.Show("Please specify valid TFS version before proceeding", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning)
-                        == MessageBoxResult.OK) { return; }
-                }
+                if (MessageBox.Show("Please specify valid TFS version before proceeding", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning)
+                    == MessageBoxResult.OK) { return; }
             }
 
             // The view-model years are copied into plain fields on the UI thread here. The
